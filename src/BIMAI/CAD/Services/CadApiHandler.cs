@@ -74,6 +74,7 @@ namespace BIMAI.CAD.Services {
       } catch (Exception ex) {
         return JsonUtil.Err(ex.InnerException?.Message ?? ex.Message);
       }
+      ScriptPatternCache.Record(code);
 
       return new JsonObject { ["ok"] = true, ["result"] = globals.OUT?.ToString() ?? "done" };
     }
