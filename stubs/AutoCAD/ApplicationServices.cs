@@ -73,7 +73,7 @@ namespace Autodesk.AutoCAD.ApplicationServices {
 }
 
 namespace Autodesk.AutoCAD.EditorInput {
-  public enum PromptStatus { None, OK, Cancel, Error }
+  public enum PromptStatus { OK, Cancel, Error }
 
   public sealed class Editor {
     private ObjectId[] _implied;

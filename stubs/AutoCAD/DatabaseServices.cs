@@ -26,11 +26,6 @@ namespace Autodesk.AutoCAD.DatabaseServices {
     public Handle Handle { get; }
     public bool IsNull => Database == null;
     internal DBObject Target => Database?.Get(Handle.Value);
-    public static bool operator ==(ObjectId a, ObjectId b) => a.Database == b.Database && a.Handle.Value == b.Handle.Value;
-    public static bool operator !=(ObjectId a, ObjectId b) => !(a == b);
-    public override bool Equals(object o) => o is ObjectId id && id == this;
-    public override int GetHashCode() => Handle.Value.GetHashCode();
-    public override string ToString() => "(" + Handle + ")";
   }
 
   public sealed class Database {
@@ -84,7 +79,7 @@ namespace Autodesk.AutoCAD.DatabaseServices {
     private bool _ended;
 
     public DBObject GetObject(ObjectId id, OpenMode mode) {
-      var obj = id.Target ?? throw new InvalidOperationException("eNullObjectId: " + id);
+      var obj = id.Target ?? throw new InvalidOperationException("No object with handle " + id.Handle);
       if (mode == OpenMode.ForWrite && !_saved.ContainsKey(obj)) _saved[obj] = obj.Snapshot();
       return obj;
     }
@@ -145,7 +140,6 @@ namespace Autodesk.AutoCAD.DatabaseServices {
   }
 
   public class Line : Entity {
-    public Line() { }
     public Line(Point3d start, Point3d end) { StartPoint = start; EndPoint = end; }
     public Point3d StartPoint { get; set; }
     public Point3d EndPoint { get; set; }
@@ -153,10 +147,8 @@ namespace Autodesk.AutoCAD.DatabaseServices {
   }
 
   public class Circle : Entity {
-    public Circle() { }
-    public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
+    public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Radius = radius; }
     public Point3d Center { get; set; }
-    public Vector3d Normal { get; set; } = Vector3d.ZAxis;
     public double Radius { get; set; }
   }
 

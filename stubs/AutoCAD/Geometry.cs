@@ -9,7 +9,6 @@ namespace Autodesk.AutoCAD.Geometry {
     public double Z { get; }
     public double DistanceTo(Point3d p) =>
       Math.Sqrt((p.X - X) * (p.X - X) + (p.Y - Y) * (p.Y - Y) + (p.Z - Z) * (p.Z - Z));
-    public override string ToString() => $"({X},{Y},{Z})";
   }
 
   public struct Vector3d {
@@ -22,13 +21,11 @@ namespace Autodesk.AutoCAD.Geometry {
 }
 
 namespace Autodesk.AutoCAD.Colors {
-  public enum ColorMethod { ByLayer = 192, ByBlock = 193, ByAci = 195 }
+  public enum ColorMethod { ByAci }
 
   public sealed class Color {
     private Color(short index) { ColorIndex = index; }
     public short ColorIndex { get; }
-    public static Color FromColorIndex(ColorMethod method, short index) =>
-      new Color(method == ColorMethod.ByLayer ? (short)256 : method == ColorMethod.ByBlock ? (short)0 : index);
-    public override string ToString() => ColorIndex.ToString();
+    public static Color FromColorIndex(ColorMethod method, short index) => new Color(index);
   }
 }

@@ -63,11 +63,18 @@ namespace BIMAI.Tests {
     }
 
     [Fact]
-    public void ReplyCutForLengthStopsAtMaxTokens() {
+    public void ReplyCutForLengthStopsAtMaxTokensOfThePeakHourWindow() {
       TestSupport.Fresh(_url);
-      var resp = new DeepSeekClient(Config.Load()).Send(Ask(new string('a', 40000)), new JsonArray(), true, CancellationToken.None);
-      Assert.Equal("max_tokens", (string)resp["stop_reason"]);
-      Assert.Equal(Config.IsPeakHourNow ? 4096 * 4 : 8192 * 4, ((string)resp["content"][0]["text"]).Length);
+      string At(int hours) => DateTime.UtcNow.AddHours(hours).ToString("HH:mm");
+      var cfg = Config.Load();
+      // Windows that hold now, or all but now; either may pass midnight.
+      foreach (var (window, maxTokens) in new[] { ($"{At(-1)}-{At(1)}", 4096), ($"{At(1)}-{At(-1)}", 8192) }) {
+        cfg.PeakHoursUtc = window;
+        cfg.Save();
+        var resp = new DeepSeekClient(cfg).Send(Ask(new string('a', 40000)), new JsonArray(), true, CancellationToken.None);
+        Assert.Equal("max_tokens", (string)resp["stop_reason"]);
+        Assert.Equal(maxTokens * 4, ((string)resp["content"][0]["text"]).Length);
+      }
     }
 
     [Fact]

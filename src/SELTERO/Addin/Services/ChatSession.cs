@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 
 namespace SELTERO.Addin.Services {
   // One saved conversation in the chat's sidebar.
@@ -14,6 +15,7 @@ namespace SELTERO.Addin.Services {
     public string Model { get; set; }
     public JsonArray Messages { get; set; } = new JsonArray();
 
+    [JsonIgnore]
     public string TokenDisplay {
       get {
         long n = EstimateTokens(Messages);

@@ -43,20 +43,22 @@ namespace SELTERO.Addin.Services {
         });
       if (functions.Count > 0) body["tools"] = functions;
 
-      JsonObject reply;
+      int status;
+      string text;
       try {
-        var (status, text) = Post(body, cancellationToken);
-        if (status < 200 || status > 299) return Error($"HTTP {status}: {text}");
-        reply = JsonNode.Parse(text) as JsonObject;
+        (status, text) = Post(body, cancellationToken);
       } catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) {
         throw;
       } catch (Exception ex) {
         return Error(ex.Message);
       }
+      if (status < 200 || status > 299) return Error($"HTTP {status}: {text}");
 
+      JsonObject reply = null;
+      try { reply = JsonNode.Parse(text) as JsonObject; } catch { }
       var choice = (reply?["choices"] as JsonArray)?.FirstOrDefault() as JsonObject;
       var msg = choice?["message"] as JsonObject;
-      if (msg == null) return Error("Unreadable reply: " + reply?.ToJsonString());
+      if (msg == null) return Error("Unreadable reply: " + text);
 
       var content = new JsonArray();
       string replyText = msg["content"]?.ToString();
