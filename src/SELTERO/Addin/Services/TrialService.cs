@@ -52,8 +52,8 @@ namespace SELTERO.Addin.Services {
     public static string Activate(string key) {
       key = (key ?? "").Trim();
       var (answer, reason) = Ask("activate", key);
-      if (answer == null) return reason;
       Apply(answer);
+      if (answer == null) return reason;
       var cfg = Config.Load();
       cfg.LicenseKey = key;
       cfg.Save();
@@ -81,12 +81,10 @@ namespace SELTERO.Addin.Services {
           if (resp.IsSuccessStatusCode && answer?["ok"]?.GetValue<bool>() == true) return (answer, null);
           string reason = answer?["error"]?.ToString() ?? $"HTTP {(int)resp.StatusCode}";
           AddinLog.Info($"Licence server refused {action}: {reason}");
-          Apply(null);
           return (null, reason);
         }
       } catch (Exception ex) {
         AddinLog.Error($"Licence server unreachable ({action}): {ex.Message}");
-        Apply(null);
         return (null, "Could not reach the licence server: " + ex.Message);
       }
     }

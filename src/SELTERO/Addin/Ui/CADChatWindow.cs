@@ -682,7 +682,7 @@ namespace SELTERO.Addin.Ui
             for (int k = 0; k < rows.Count; k++)
             {
                 if (k < headerIdx) pre.Add(rows[k]);
-                else if (k > headerIdx) post.Add(rows[k]);
+                else post.Add(rows[k]);
             }
             if (pre.Count == 0 && post.Count == 0) { doc.Blocks.Add(new Paragraph(new Run(markdown))); return; }
 
