@@ -66,7 +66,7 @@ namespace BIMAI.Tests {
     }
 
     [Fact]
-    public void AdvisorReadsTheModelsVerdict() {
+    public void AdvisorTakesUnrelatedOnlyFromAnAnswerThatBeginsWithIt() {
       var (server, url) = TestSupport.StartDeepSeek("sk-test");
       try {
         TestSupport.Fresh(url);

@@ -27,7 +27,7 @@ namespace SELTERO.Addin.Services {
         if (size > MaxTextBytes) return (null, $"{name}: too large (text files up to {MaxTextBytes / 1024} KB)");
         var bytes = File.ReadAllBytes(path);
         if (bytes.Take(8192).Contains((byte)0)) return (null, $"{name}: not a text file");
-        string text = File.ReadAllText(path);
+        string text = new StreamReader(new MemoryStream(bytes)).ReadToEnd();
         return (new JsonObject { ["type"] = "text", ["text"] = $"[File: {name}]\n{text}" }, name);
       } catch (Exception ex) {
         return (null, $"{name}: unreadable ({ex.Message})");
