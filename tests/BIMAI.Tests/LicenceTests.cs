@@ -57,7 +57,7 @@ namespace BIMAI.Tests {
       Assert.False(UsageTracker.IsTrialLimitReached);
       UsageTracker.RecordQuestion();
       Assert.True(UsageTracker.IsTrialLimitReached);
-      Assert.Equal("Today: 30/30 questions · 1,234 tokens", UsageTracker.StatusText());
+      Assert.Equal($"Today: 30/30 questions · {1234:N0} tokens", UsageTracker.StatusText());
 
       string usage = Path.Combine(TestSupport.DataDir, "usage.json");
       File.WriteAllText(usage, File.ReadAllText(usage).Replace(DateTime.Today.ToString("yyyy-MM-dd"), DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd")));
