@@ -44,17 +44,18 @@ namespace SELTERO.Addin.Services {
 
     // Asks the licence server for this machine's mode, with the saved key.
     public static void CheckTrial() {
-      var (answer, _) = Ask("check", Config.Load().LicenseKey);
+      var cfg = Config.Load();
+      var (answer, _) = Ask(cfg, "check", cfg.LicenseKey);
       Apply(answer);
     }
 
     // Null when the server accepts the key (it is then saved); otherwise the reason.
     public static string Activate(string key) {
       key = (key ?? "").Trim();
-      var (answer, reason) = Ask("activate", key);
+      var cfg = Config.Load();
+      var (answer, reason) = Ask(cfg, "activate", key);
       Apply(answer);
       if (answer == null) return reason;
-      var cfg = Config.Load();
       cfg.LicenseKey = key;
       cfg.Save();
       AddinLog.Info("Activated: " + LicenseMode());
@@ -69,8 +70,7 @@ namespace SELTERO.Addin.Services {
     }
 
     // The server's grant, or (null, why it refused or couldn't be reached).
-    private static (JsonObject, string) Ask(string action, string key) {
-      var cfg = Config.Load();
+    private static (JsonObject, string) Ask(Config cfg, string action, string key) {
       var body = new JsonObject { ["machineId"] = GetMachineIdPublic(), ["key"] = key ?? "", ["version"] = Config.AddinVersion };
       try {
         using (var resp = Http.PostAsync(cfg.LicenseUrl.TrimEnd('/') + "/" + action,
