@@ -32,10 +32,11 @@ namespace SELTERO.Addin.Services {
     }
 
     public static string StatusText() {
-      switch (LicenseMode()) {
-        case "FULL": return "License: permanently activated.";
-        case "SUBSCRIPTION": return "Subscription: valid until " + _subscriptionEnd.ToString("yyyy-MM-dd");
-      }
+      lock (Gate)
+        switch (_mode) {
+          case "FULL": return "License: permanently activated.";
+          case "SUBSCRIPTION": return "Subscription: valid until " + _subscriptionEnd.ToString("yyyy-MM-dd");
+        }
       int left = TrialDaysLeft();
       return left > 0
         ? $"Free trial: {left} day(s) left, {UsageTracker.TrialDailyQuestions} questions a day."
