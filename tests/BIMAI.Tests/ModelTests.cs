@@ -33,7 +33,7 @@ namespace BIMAI.Tests {
       Assert.Equal("get_entities_by_layer", (string)call["name"]);
       messages.Add(new JsonObject { ["role"] = "assistant", ["content"] = resp["content"].DeepClone(), ["reasoning_content"] = (string)resp["reasoning"] });
 
-      string output = JsonUtil.CapToolOutput(CadApiHandler.Dispatch(doc, (string)call["name"], call["input"].AsObject()), 20);
+      string output = JsonUtil.CapToolOutput(CadApiHandler.Dispatch(doc, (string)call["name"], call["input"].AsObject(), false), 20);
       messages.Add(new JsonObject {
         ["role"] = "user",
         ["content"] = new JsonArray { new JsonObject { ["type"] = "tool_result", ["tool_use_id"] = (string)call["id"], ["content"] = output } }

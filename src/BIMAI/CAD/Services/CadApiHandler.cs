@@ -14,7 +14,8 @@ namespace BIMAI.CAD.Services {
   public static class CadApiHandler {
     private static ScriptOptions _scriptOpts;
 
-    public static string Dispatch(Document doc, string toolName, JsonObject input) {
+    public static string Dispatch(Document doc, string toolName, JsonObject input, bool writeMode) {
+      if (!writeMode && CadToolSchemas.IsWriteTool(toolName)) return JsonUtil.Err("Write mode is off: " + toolName + " is not allowed.").ToJsonString();
       switch (toolName) {
         case "get_drawing_info":    return CadReaders.GetDrawingInfo(doc).ToJsonString();
         case "get_layers":          return CadReaders.GetLayers(doc).ToJsonString();

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Text.Json.Nodes;
 using SELTERO.Addin.Services;
 
@@ -55,8 +56,14 @@ namespace BIMAI.CAD.Services {
       ""required"": [""handle"", ""property"", ""value""] } }
 ]";
 
+    // Tools that run code or change the drawing: offered and run in write mode only.
+    public static bool IsWriteTool(string name) => name == "run_cad_csharp" || name == "set_entity_property";
+
     public static JsonArray BuildTools(bool writeMode) {
-      return (JsonArray)JsonNode.Parse(ToolsJson);
+      var tools = (JsonArray)JsonNode.Parse(ToolsJson);
+      if (!writeMode)
+        foreach (var t in tools.Where(t => IsWriteTool((string)t["name"])).ToList()) tools.Remove(t);
+      return tools;
     }
   }
 }

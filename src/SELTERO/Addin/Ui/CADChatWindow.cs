@@ -66,6 +66,9 @@ namespace SELTERO.Addin.Ui
         private RichTextBox _transcript;
         private Button _sendBtn, _stopBtn;
         private System.Threading.CancellationTokenSource _turnCts;
+        // The turn's worker owns _messages and _turnCts until it ends, also after Stop.
+        private System.Threading.Thread _turnThread;
+        private bool TurnRunning => _turnThread != null && _turnThread.IsAlive;
         private volatile bool _scriptRunning;
         private Button _licenseBtn;
         private CheckBox _writeToggle;
@@ -263,7 +266,9 @@ namespace SELTERO.Addin.Ui
                 VerticalContentAlignment = VerticalAlignment.Top,
                 Background = SurfaceBr,
             };
-            _inputBox.KeyDown += (s, e) =>
+            // The box handles Enter itself (AcceptsReturn), so the key is caught before it, in
+            // PreviewKeyDown.
+            _inputBox.PreviewKeyDown += (s, e) =>
             {
                 // Enter alone sends. Any modifier, such as Shift+Enter, lets the box insert a
                 // newline.
@@ -759,7 +764,11 @@ namespace SELTERO.Addin.Ui
                 System.IO.File.WriteAllText(dlg.FileName, sb.ToString(),
                     System.Text.Encoding.UTF8);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("The CSV file was not saved:\n" + ex.Message, "Download CSV",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         // Extract data rows from a markdown table (skips the separator row)
@@ -854,6 +863,13 @@ namespace SELTERO.Addin.Ui
             // An empty message is allowed when attachments are present.
             if (string.IsNullOrEmpty(text) && _attachments.Count == 0) return;
             if (!_cfg.HasAuth || _doc == null) return;
+            // After Stop the UI is free before the old worker ends, and one worker at a time may
+            // change the history.
+            if (TurnRunning)
+            {
+                SetStatus("The stopped turn is still finishing. Please send again in a moment.");
+                return;
+            }
 
             // The limit is checked before the question is recorded, so a blocked attempt never
             // uses up a question.
@@ -946,7 +962,8 @@ namespace SELTERO.Addin.Ui
             SetStatus("Thinking...");
             // The agent loop runs off the UI thread. Every UI touch inside it goes through Ui,
             // which uses Dispatcher.Invoke.
-            new System.Threading.Thread(() => RunTurn()) { IsBackground = true }.Start();
+            _turnThread = new System.Threading.Thread(() => RunTurn()) { IsBackground = true };
+            _turnThread.Start();
         }
 
         // Ask the user what to do when the conversation is long or the question
@@ -1100,12 +1117,15 @@ namespace SELTERO.Addin.Ui
                             string output;
                             try
                             {
-                                // Tool errors are not caught here. They escape to the outer catch
-                                // and end the turn, and the finally block still resets the script
-                                // flags.
+                                // A tool error becomes that call's result, so every tool_use in the
+                                // history keeps its tool_result and the model sees what failed.
                                 output = JsonUtil.CapToolOutput(
                                     CadApiHandler.Dispatch(_doc, name,
-                                        call["input"] as JsonObject ?? new JsonObject()), 20);
+                                        call["input"] as JsonObject ?? new JsonObject(), _writeMode), 20);
+                            }
+                            catch (Exception ex)
+                            {
+                                output = JsonUtil.Err(ex.Message).ToJsonString();
                             }
                             finally
                             {
@@ -1468,13 +1488,18 @@ namespace SELTERO.Addin.Ui
         // =====================================================================
         //  Conversation persistence
         // =====================================================================
+        // The session list is searched, changed and saved on the UI thread only, so the worker and
+        // title threads hand that work to it.
         private void SaveHistory()
         {
             try
             {
-                TouchCurrent();
-                ChatSessions.Save(_sessions);
-                Ui(RefreshSessionList);
+                Ui(() =>
+                {
+                    TouchCurrent();
+                    ChatSessions.Save(_sessions);
+                    RefreshSessionList();
+                });
             }
             catch { }
         }
@@ -1548,14 +1573,17 @@ namespace SELTERO.Addin.Ui
             try { title = RequestTitle(messages); }
             catch { title = null; }
             if (string.IsNullOrEmpty(title)) return;
-            var s = FindSession(sid);
-            // A session deleted while the title request was running is not brought back.
-            if (s == null) return;   // deleted meanwhile
-            // A continuation number such as " (2)" is kept when the model's title replaces the old
-            // one.
-            s.Title = title + SuffixFrom(s.Title);
-            try { ChatSessions.Save(_sessions); } catch { }
-            Ui(RefreshSessionList);
+            Ui(() =>
+            {
+                var s = FindSession(sid);
+                // A session deleted while the title request was running is not brought back.
+                if (s == null) return;   // deleted meanwhile
+                // A continuation number such as " (2)" is kept when the model's title replaces the
+                // old one.
+                s.Title = title + SuffixFrom(s.Title);
+                try { ChatSessions.Save(_sessions); } catch { }
+                RefreshSessionList();
+            });
         }
 
         // keep a "<base> (n)" suffix across a retitle
@@ -1667,8 +1695,8 @@ namespace SELTERO.Addin.Ui
             string sid = (sender as Button)?.Tag as string;
             if (string.IsNullOrEmpty(sid)) return;
             // A disabled Send button means a turn is running. The open conversation cannot be
-            // deleted until it ends, because the worker still writes to it.
-            if (sid == _currentId && !_sendBtn.IsEnabled)
+            // deleted until it ends, because the worker still writes to it, also after Stop.
+            if (sid == _currentId && (!_sendBtn.IsEnabled || TurnRunning))
             {
                 SetStatus("Please wait for the current turn to finish before deleting.");
                 return;
@@ -1711,9 +1739,9 @@ namespace SELTERO.Addin.Ui
                 return;
             }
             if (string.IsNullOrEmpty(sid) || sid == _currentId) return;
-            // Switching is blocked during a turn. The rebuild below selects the open conversation
-            // again.
-            if (!_sendBtn.IsEnabled)
+            // Switching is blocked during a turn, and after Stop until its worker ends. The rebuild
+            // below selects the open conversation again.
+            if (!_sendBtn.IsEnabled || TurnRunning)
             {
                 SetStatus("Please wait for the current turn to finish before switching.");
                 RefreshSessionList();
@@ -1739,6 +1767,12 @@ namespace SELTERO.Addin.Ui
 
         private void OnNewChat(object sender, RoutedEventArgs e)
         {
+            // The worker of a running turn would write its reply into the new chat.
+            if (TurnRunning)
+            {
+                SetStatus("Please wait for the current turn to finish before starting a new chat.");
+                return;
+            }
             FinalizeCurrent();
             _messages = new JsonArray();
             _notes.Clear();
