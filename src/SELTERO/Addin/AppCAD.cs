@@ -11,7 +11,7 @@ namespace SELTERO.Addin {
     public void Initialize() {
       try {
         AddinLog.Info("Initialize() begin");
-        Config.RevitVersion = Autodesk.AutoCAD.ApplicationServices.Core.Application.Version.ToString();
+        Config.AutoCadVersion = Autodesk.AutoCAD.ApplicationServices.Core.Application.Version.ToString();
         Config.Load();
       } catch (System.Exception ex) {
         AddinLog.Error("Config.Load failed: " + ex);

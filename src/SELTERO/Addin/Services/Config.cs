@@ -6,7 +6,7 @@ using System.Text.Json;
 namespace SELTERO.Addin.Services {
   // Settings from <ApplicationData>/BIMAI/config.json; defaults where the file or a field is missing.
   public class Config {
-    public static string RevitVersion;
+    public static string AutoCadVersion;
     public static string AddinVersion => typeof(Config).Assembly.GetName().Version.ToString(3);
     public const string PeakStatusText = "Peak hours: replies are capped at 4K tokens.";
 
