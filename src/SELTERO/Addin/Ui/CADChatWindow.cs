@@ -979,12 +979,12 @@ namespace SELTERO.Addin.Ui
                 return AdvisorDecision.KeepChat;
             // At 20 or more questions the token estimate and relevance check are skipped, and the
             // user is asked straight away about a long conversation.
-            bool long50 = asked >= 20;
+            bool isLong = asked >= 20;
             // Between 10 and 19 questions, a conversation under an estimated 6000 tokens is never
             // interrupted.
-            if (!long50 && ChatSession.EstimateTokens(_messages) < 6000)
+            if (!isLong && ChatSession.EstimateTokens(_messages) < 6000)
                 return AdvisorDecision.KeepChat;
-            if (!long50)
+            if (!isLong)
             {
                 // This is a blocking model call on the UI thread, made before the question is
                 // sent.
@@ -1019,7 +1019,7 @@ namespace SELTERO.Addin.Ui
             }
             // After a "Yes", a related question carries a summary into the new chat, while an
             // unrelated one starts with no history.
-            var (verdictLong, reasonLong) = ContextAdvisor.JudgeRelevance(_client, _messages, text);
+            var (verdictLong, _) = ContextAdvisor.JudgeRelevance(_client, _messages, text);
             return verdictLong != ContextAdvisor.Verdict.Unrelated
                 ? AdvisorDecision.SplitWithCompact : AdvisorDecision.NewChat;
         }
@@ -1155,24 +1155,24 @@ namespace SELTERO.Addin.Ui
                             // Dispatcher.Invoke blocks this thread until the user answers, so ext
                             // is set before it is read.
                             Ui(() => ext = Confirm("Tool-call limit reached",
-                                $"The AI has used {50} tool calls. " +
+                                "The AI has used 50 tool calls. " +
                                 "It may be stuck in a loop, or the task may simply need more steps.\n\n" +
-                                $"Yes = allow another {50} tool calls.\n" +
+                                "Yes = allow another 50 tool calls.\n" +
                                 "No = stop here."));
                             if (ext)
                             {
                                 rounds = 0;
                                 Append("System",
-                                    $"Continuing — user allowed another {50} tool-call rounds.");
+                                    "Continuing — user allowed another 50 tool-call rounds.");
                                 // Right after a reset, rounds is 0, so the status reads "Tool
                                 // 0/50...".
-                                SetStatus($"Tool {rounds}/{50}...");
+                                SetStatus($"Tool {rounds}/50...");
                                 continue;
                             }
-                            Append("System", $"Stopped at the tool-call limit ({50} rounds).");
+                            Append("System", "Stopped at the tool-call limit (50 rounds).");
                             break;
                         }
-                        SetStatus($"Tool {rounds}/{50}...");
+                        SetStatus($"Tool {rounds}/50...");
                         continue;
                     }
 
@@ -1366,7 +1366,7 @@ namespace SELTERO.Addin.Ui
                 if (mode == "FULL")
                 {
                     MessageBox.Show(
-                        "Permanently activated.\n\nMachine ID: " + mid + "\n\nIf there is any connection error or license not showing, make sure you are on the latest installation: vendor.example" + "\n" + "For further questions, contact developer@vendor.example",
+                        "Permanently activated.\n\nMachine ID: " + mid + "\n\n" + LicenseHelpNote,
                         "BIM-AI License", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
@@ -1389,7 +1389,7 @@ namespace SELTERO.Addin.Ui
                         : "\n\nYour 15-day FREE TRIAL has expired. Subscribe to continue.";
                 }
                 info += "\n\nSubscribe: https://vendor.example";
-                info += "\n\nIf there is any connection error or license not showing, make sure you are on the latest installation: vendor.example" + "\n" + "For further questions, contact developer@vendor.example";
+                info += "\n\n" + LicenseHelpNote;
                 info += "\n\n[Yes]  = Enter activation key\n[No]   = Subscribe\n[Cancel] = Close";
 
                 var r = MessageBox.Show(info, "BIM-AI License", MessageBoxButton.YesNoCancel, MessageBoxImage.Information);
@@ -1440,9 +1440,7 @@ namespace SELTERO.Addin.Ui
             {
                 // A cancelled dialog returns null and does not fall back to the command line. Only
                 // an exception while showing it does.
-                var value = AskForKeyDialog();
-                if (value != null) return value;
-                return null;
+                return AskForKeyDialog();
             }
             catch
             {
