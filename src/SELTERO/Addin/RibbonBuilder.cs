@@ -36,8 +36,8 @@ namespace SELTERO.Addin {
 
       var existing = (IEnumerable)tabsObj;
       foreach (var t in existing) {
-        var tb = t.GetType().GetProperty("Id")?.GetValue(t, null) as string;
-        if (tb == "BIMAI_TAB") {
+        var tabId = t.GetType().GetProperty("Id")?.GetValue(t, null) as string;
+        if (tabId == "BIMAI_TAB") {
           AddinLog.Info("RibbonBuilder: tab already present.");
           return true;
         }

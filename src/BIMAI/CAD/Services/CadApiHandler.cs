@@ -68,8 +68,7 @@ namespace BIMAI.CAD.Services {
       var globals = new ScriptGlobals { Doc = doc, Db = doc.Database, Ed = doc.Editor };
 
       try {
-        var task = CSharpScript.RunAsync(code, GetScriptOptions(), globals);
-        task.GetAwaiter().GetResult();
+        CSharpScript.RunAsync(code, GetScriptOptions(), globals).GetAwaiter().GetResult();
       } catch (CompilationErrorException cee) {
         return JsonUtil.Err("compile error: " + string.Join("; ", cee.Diagnostics.Select(d => d.ToString())));
       } catch (Exception ex) {

@@ -3,10 +3,11 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using SELTERO.Addin.Services;
 using System;
+using System.Text.Json.Nodes;
 
 namespace BIMAI.CAD.Services {
   public static class CadWriters {
-    public static System.Text.Json.Nodes.JsonObject SetEntityProperty(Document doc, string handleStr, string property, string value) {
+    public static JsonObject SetEntityProperty(Document doc, string handleStr, string property, string value) {
       var db = doc.Database;
       long ln;
       try { ln = Convert.ToInt64(handleStr, 16); } catch { return JsonUtil.Err("Invalid handle: " + handleStr); }
@@ -37,7 +38,7 @@ namespace BIMAI.CAD.Services {
           }
 
           tr.Commit();
-          return new System.Text.Json.Nodes.JsonObject { ["ok"] = true, ["handle"] = handleStr, [property] = value };
+          return new JsonObject { ["ok"] = true, ["handle"] = handleStr, [property] = value };
         } catch (Exception ex) {
           tr.Abort();
           return JsonUtil.Err(ex.Message);
