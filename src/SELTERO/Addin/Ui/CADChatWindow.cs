@@ -43,20 +43,17 @@ namespace SELTERO.Addin.Ui
         private readonly Config _cfg;
         private JsonArray _messages = new JsonArray();
         private bool _writeMode;
-        private readonly System.Collections.Generic.List<string> _notes = new
-            System.Collections.Generic.List<string>();
+        private readonly List<string> _notes = new List<string>();
 
         // conversation persistence
         private const int SessionListLimit = 10;
-        private System.Collections.Generic.List<ChatSession> _sessions = new
-            System.Collections.Generic.List<ChatSession>();
+        private List<ChatSession> _sessions = new List<ChatSession>();
         private string _currentId;           // null = unsaved new chat
         private bool _showAllSessions;
         private bool _suppressSelect;
 
         // attachments and context advisor state
-        private System.Collections.Generic.List<(JsonObject blk, string name)> _attachments
-            = new System.Collections.Generic.List<(JsonObject, string)>();
+        private List<(JsonObject blk, string name)> _attachments = new List<(JsonObject, string)>();
         private int _advisorSuppressUntil; // don't ask again before this question count
         private string _pendingTitleSuffix;  // " (k)" for a compact-split continuation
 
@@ -541,11 +538,11 @@ namespace SELTERO.Addin.Ui
         }
 
         // Render text with numbered follow-up lines as clickable buttons
-        private void RenderWithSuggestions(System.Windows.Documents.FlowDocument doc, string text)
+        private void RenderWithSuggestions(FlowDocument doc, string text)
         {
             var lines = text.Split('\n');
-            var mainLines = new System.Collections.Generic.List<string>();
-            var suggestions = new System.Collections.Generic.List<string>();
+            var mainLines = new List<string>();
+            var suggestions = new List<string>();
 
             foreach (var line in lines)
             {
@@ -579,41 +576,41 @@ namespace SELTERO.Addin.Ui
             {
                 doc.Blocks.Add(new Paragraph(new Run("Choose an option:"))
                 {
-                    FontStyle = System.Windows.FontStyles.Italic,
-                    Foreground = BrC(Color.FromRgb(100, 116, 139)),
-                    Margin = new System.Windows.Thickness(0, 6, 0, 4),
+                    FontStyle = FontStyles.Italic,
+                    Foreground = BrC(TextSecondary),
+                    Margin = new Thickness(0, 6, 0, 4),
                 });
 
-                var panel = new System.Windows.Controls.WrapPanel
+                var panel = new WrapPanel
                 {
-                    Margin = new System.Windows.Thickness(0, 0, 0, 4)
+                    Margin = new Thickness(0, 0, 0, 4)
                 };
                 foreach (var sug in suggestions)
                 {
                     // The button shows the question rewritten as an action. Clicking it fills the
                     // input box and does not send.
                     string actionText = QuestionToAction(sug);
-                    var btn = new System.Windows.Controls.Button
+                    var btn = new Button
                     {
                         Content = actionText,
-                        Margin = new System.Windows.Thickness(0, 0, 6, 4),
-                        Padding = new System.Windows.Thickness(10, 4, 10, 4),
+                        Margin = new Thickness(0, 0, 6, 4),
+                        Padding = new Thickness(10, 4, 10, 4),
                         FontSize = 12,
                         Background = BrC(PrimaryLight),
                         BorderBrush = BrC(Primary),
-                        BorderThickness = new System.Windows.Thickness(1),
+                        BorderThickness = new Thickness(1),
                         Cursor = System.Windows.Input.Cursors.Hand,
                         Tag = actionText, // action text for the click handler
                     };
                     btn.Click += OnSuggestionClick;
                     panel.Children.Add(btn);
                 }
-                doc.Blocks.Add(new System.Windows.Documents.BlockUIContainer(panel));
+                doc.Blocks.Add(new BlockUIContainer(panel));
             }
         }
 
         // Render a question followed by Yes/No buttons
-        private void RenderYesNo(System.Windows.Documents.FlowDocument doc, string text)
+        private void RenderYesNo(FlowDocument doc, string text)
         {
             // Only a "(Yes/No)" at the very end is removed. HasYesNo accepts one anywhere, and a
             // mid-text marker stays in the question.
@@ -622,36 +619,36 @@ namespace SELTERO.Addin.Ui
                 "", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Trim();
 
             if (!string.IsNullOrEmpty(question))
-                doc.Blocks.Add(new System.Windows.Documents.Paragraph(
-                    new System.Windows.Documents.Run(question)));
+                doc.Blocks.Add(new Paragraph(
+                    new Run(question)));
 
-            var panel = new System.Windows.Controls.WrapPanel
+            var panel = new WrapPanel
             {
-                Margin = new System.Windows.Thickness(0, 0, 0, 4)
+                Margin = new Thickness(0, 0, 0, 4)
             };
             foreach (var option in new[] { "Yes", "No" })
             {
                 bool isYes = option == "Yes";
-                var btn = new System.Windows.Controls.Button
+                var btn = new Button
                 {
                     Content = option,
-                    Margin = new System.Windows.Thickness(0, 0, 6, 4),
-                    Padding = new System.Windows.Thickness(18, 4, 18, 4),
+                    Margin = new Thickness(0, 0, 6, 4),
+                    Padding = new Thickness(18, 4, 18, 4),
                     FontSize = 12,
                     Background = isYes
                         ? BrC(PrimaryLight)
-                        : BrC(Color.FromRgb(226, 232, 240)),
+                        : BrC(Border),
                     BorderBrush = isYes
                         ? BrC(Primary)
-                        : BrC(Color.FromRgb(100, 116, 139)),
-                    BorderThickness = new System.Windows.Thickness(1),
+                        : BrC(TextSecondary),
+                    BorderThickness = new Thickness(1),
                     Cursor = System.Windows.Input.Cursors.Hand,
                     Tag = option,
                 };
                 btn.Click += OnYesNoClick;
                 panel.Children.Add(btn);
             }
-            doc.Blocks.Add(new System.Windows.Documents.BlockUIContainer(panel));
+            doc.Blocks.Add(new BlockUIContainer(panel));
         }
 
         // Parse "| a | b |" lines into a WPF Table with a header row + Download CSV
@@ -761,7 +758,7 @@ namespace SELTERO.Addin.Ui
                 var sb = new System.Text.StringBuilder();
                 foreach (var row in rows)
                     sb.AppendLine(string.Join(",", row.Select(CsvCell)));
-                System.IO.File.WriteAllText(dlg.FileName, sb.ToString(),
+                File.WriteAllText(dlg.FileName, sb.ToString(),
                     System.Text.Encoding.UTF8);
             }
             catch (Exception ex)
@@ -800,9 +797,9 @@ namespace SELTERO.Addin.Ui
         }
 
         // Handle suggestion button click — put its text into the input box
-        private void OnSuggestionClick(object sender, System.Windows.RoutedEventArgs e)
+        private void OnSuggestionClick(object sender, RoutedEventArgs e)
         {
-            string text = (sender as System.Windows.Controls.Button)?.Tag as string ?? "";
+            string text = (sender as Button)?.Tag as string ?? "";
             // Clicks while a turn is running are ignored, since the input box is disabled then.
             if (string.IsNullOrEmpty(text) || !_inputBox.IsEnabled) return;
             _inputBox.Text = text;
@@ -810,9 +807,9 @@ namespace SELTERO.Addin.Ui
             _inputBox.Focus();
         }
 
-        private void OnYesNoClick(object sender, System.Windows.RoutedEventArgs e)
+        private void OnYesNoClick(object sender, RoutedEventArgs e)
         {
-            string choice = (sender as System.Windows.Controls.Button)?.Tag as string ?? "";
+            string choice = (sender as Button)?.Tag as string ?? "";
             if (string.IsNullOrEmpty(choice) || !_inputBox.IsEnabled) return;
             _inputBox.Text = choice;
             _inputBox.CaretIndex = _inputBox.Text.Length;
@@ -927,7 +924,7 @@ namespace SELTERO.Addin.Ui
             var names = _attachments.Select(a => a.name).ToList();
             // The attachments are replaced rather than cleared. The blocks and names were already
             // copied into lists, and each attachment is sent only once.
-            _attachments = new System.Collections.Generic.List<(JsonObject, string)>();
+            _attachments = new List<(JsonObject, string)>();
             UpdateAttachLabel();
 
             string displayText = string.IsNullOrEmpty(text) ? "(no text)" : text;
@@ -1227,7 +1224,7 @@ namespace SELTERO.Addin.Ui
 
         // Actual tokens from the response's usage block when the server provides it;
         // otherwise a character-based estimate (~3.5 chars/token).
-        private long ExtractTokens(JsonObject resp, System.Collections.Generic.List<string> texts)
+        private long ExtractTokens(JsonObject resp, List<string> texts)
         {
             long total = 0;
             try
@@ -1262,23 +1259,23 @@ namespace SELTERO.Addin.Ui
                     var dlg = new Window
                     {
                         Title = "Daily trial limit reached", Width = 480,
-                        SizeToContent = System.Windows.SizeToContent.Height,
-                        WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner,
-                        Owner = this, ResizeMode = System.Windows.ResizeMode.NoResize,
+                        SizeToContent = SizeToContent.Height,
+                        WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                        Owner = this, ResizeMode = ResizeMode.NoResize,
                         Background = SurfaceBr, ShowInTaskbar = false
                     };
-                    var headline = new System.Windows.Controls.TextBlock
+                    var headline = new TextBlock
                     {
                         Text = "You've reached today's free trial limit.",
-                        FontWeight = FontWeights.SemiBold, FontSize = 14, TextWrapping = System.Windows.TextWrapping.Wrap,
-                        Margin = new System.Windows.Thickness(24, 20, 24, 0)
+                        FontWeight = FontWeights.SemiBold, FontSize = 14, TextWrapping = TextWrapping.Wrap,
+                        Margin = new Thickness(24, 20, 24, 0)
                     };
-                    var body = new System.Windows.Controls.TextBlock
+                    var body = new TextBlock
                     {
-                        TextWrapping = System.Windows.TextWrapping.Wrap,
-                        Margin = new System.Windows.Thickness(24, 10, 24, 0)
+                        TextWrapping = TextWrapping.Wrap,
+                        Margin = new Thickness(24, 10, 24, 0)
                     };
-                    var link = new System.Windows.Documents.Hyperlink(new System.Windows.Documents.Run("vendor.example"))
+                    var link = new Hyperlink(new Run("vendor.example"))
                     {
                         NavigateUri = new Uri("https://vendor.example")
                     };
@@ -1290,13 +1287,13 @@ namespace SELTERO.Addin.Ui
                     body.Inlines.Add("Your free trial includes 30 questions per day — and you've used them all up for today.\n\nYour allowance resets tomorrow. To keep chatting without limits right away, please subscribe at ");
                     body.Inlines.Add(link);
                     body.Inlines.Add(".");
-                    var ok = new System.Windows.Controls.Button
+                    var ok = new Button
                     {
-                        Content = "OK", Width = 88, HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
-                        Margin = new System.Windows.Thickness(0, 18, 24, 20), Padding = new System.Windows.Thickness(0, 6, 0, 6)
+                        Content = "OK", Width = 88, HorizontalAlignment = HorizontalAlignment.Right,
+                        Margin = new Thickness(0, 18, 24, 20), Padding = new Thickness(0, 6, 0, 6)
                     };
                     ok.Click += (s, e) => dlg.Close();
-                    dlg.Content = new System.Windows.Controls.StackPanel
+                    dlg.Content = new StackPanel
                     {
                         Children = { headline, body, ok }
                     };
@@ -1344,7 +1341,7 @@ namespace SELTERO.Addin.Ui
         private void OnClearAttachments(object sender, RoutedEventArgs e)
         {
             if (_attachments.Count == 0) return;
-            _attachments = new System.Collections.Generic.List<(JsonObject, string)>();
+            _attachments = new List<(JsonObject, string)>();
             UpdateAttachLabel();
             SetStatus("Attachments cleared.");
         }
@@ -1596,7 +1593,7 @@ namespace SELTERO.Addin.Ui
         private string RequestTitle(JsonArray messages)
         {
             if (!_cfg.HasAuth) return null;
-            var lines = new System.Collections.Generic.List<string>();
+            var lines = new List<string>();
             foreach (var n in messages)
             {
                 // At most 14 messages of at most 400 characters each are sent to the title
@@ -1712,7 +1709,7 @@ namespace SELTERO.Addin.Ui
             {
                 _messages = new JsonArray();
                 _notes.Clear();
-                _attachments = new System.Collections.Generic.List<(JsonObject, string)>();
+                _attachments = new List<(JsonObject, string)>();
                 _currentId = null;
                 _pendingTitleSuffix = null;
                 UpdateAttachLabel();
@@ -1724,7 +1721,7 @@ namespace SELTERO.Addin.Ui
             RefreshSessionList();
         }
 
-        private void OnSelectSession(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void OnSelectSession(object sender, SelectionChangedEventArgs e)
         {
             if (_suppressSelect) return;
             var item = _sessionList.SelectedItem as ListBoxItem;
@@ -1754,7 +1751,7 @@ namespace SELTERO.Addin.Ui
             _messages = s.Messages ?? new JsonArray();
             _currentId = sid;
             _pendingTitleSuffix = null;
-            _attachments = new System.Collections.Generic.List<(JsonObject, string)>();
+            _attachments = new List<(JsonObject, string)>();
             UpdateAttachLabel();
             // The reopened transcript is plain text, without tables or buttons.
             SetTranscriptText($"System: Opened \"{(string.IsNullOrEmpty(s.Title) ? "(untitled)" : s.Title)}\" (saved {s.Saved ?? "?"}).\n\n" + RenderTranscript());
@@ -1774,7 +1771,7 @@ namespace SELTERO.Addin.Ui
             FinalizeCurrent();
             _messages = new JsonArray();
             _notes.Clear();
-            _attachments = new System.Collections.Generic.List<(JsonObject, string)>();
+            _attachments = new List<(JsonObject, string)>();
             _currentId = null;
             _pendingTitleSuffix = null;
             UpdateAttachLabel();
@@ -1817,7 +1814,7 @@ namespace SELTERO.Addin.Ui
 
         private string BuildLog()
         {
-            var lines = new System.Collections.Generic.List<string>
+            var lines = new List<string>
             {
                 "BIM-AI CAD Chat Log",
                 "Drawing: " + (_doc != null ? _doc.Name : "<none>"),
@@ -1865,7 +1862,7 @@ namespace SELTERO.Addin.Ui
         // =====================================================================
         private string RenderTranscript()
         {
-            var lines = new System.Collections.Generic.List<string>();
+            var lines = new List<string>();
             foreach (var node in _messages)
             {
                 if (!(node is JsonObject m)) continue;
