@@ -667,7 +667,7 @@ namespace SELTERO.Addin.Ui
                     // the number of rows kept so far marks where the header ends.
                     bool isSep = cells.All(c => c.Length > 0 && c.All(ch => ch == '-' || ch == ':'));
                     // Example: header, separator, two data rows gives rows = 3 and headerIdx = 1.
-                    // Row 0 becomes pre (header) and rows 1–2 become post.
+                    // Row 0 becomes the header row and rows 1–2 the data rows.
                     if (isSep) headerIdx = rows.Count;
                     else rows.Add(cells);
                 }
@@ -679,18 +679,18 @@ namespace SELTERO.Addin.Ui
                 doc.Blocks.Add(new Paragraph(new Run(markdown)));
                 return;
             }
-            var pre = new List<string[]>();
-            var post = new List<string[]>();
+            var headerRows = new List<string[]>();
+            var dataRows = new List<string[]>();
             for (int k = 0; k < rows.Count; k++)
             {
-                if (k < headerIdx) pre.Add(rows[k]);
-                else post.Add(rows[k]);
+                if (k < headerIdx) headerRows.Add(rows[k]);
+                else dataRows.Add(rows[k]);
             }
-            if (pre.Count == 0 && post.Count == 0) { doc.Blocks.Add(new Paragraph(new Run(markdown))); return; }
+            if (headerRows.Count == 0 && dataRows.Count == 0) { doc.Blocks.Add(new Paragraph(new Run(markdown))); return; }
 
             // The first row sets the column count. Shorter rows are padded with empty cells and
             // longer rows are cut.
-            int colCount = (pre.Count > 0 ? pre[0] : post[0]).Length;
+            int colCount = (headerRows.Count > 0 ? headerRows[0] : dataRows[0]).Length;
             var table = new Table { CellSpacing = 0 };
             table.BorderBrush = BrC(Colors.LightGray);
             table.BorderThickness = new Thickness(1);
@@ -699,7 +699,7 @@ namespace SELTERO.Addin.Ui
                 table.Columns.Add(new TableColumn { Width = GridLength.Auto });
             var group = new TableRowGroup();
 
-            foreach (var cells in pre)
+            foreach (var cells in headerRows)
             {
                 var row = new TableRow { Background = BrC(Color.FromRgb(232, 236, 240)) };
                 for (int i = 0; i < colCount; i++)
@@ -716,7 +716,7 @@ namespace SELTERO.Addin.Ui
 
             // Data rows alternate between white and a light gray.
             bool alt = false;
-            foreach (var cells in post)
+            foreach (var cells in dataRows)
             {
                 var row = new TableRow { Background = BrC(alt ? Color.FromRgb(245, 247, 250) : Colors.White) };
                 for (int i = 0; i < colCount; i++)
